@@ -41,7 +41,6 @@ namespace UnityEngine
         public Component AddComponent(Type componentType)
         {
             var component = (Component)Activator.CreateInstance(componentType);
-            component.name = name;
             component.gameObject = this;
             CallMessage(component, "Awake");
             CallMessage(component, "OnEnable");
