@@ -163,8 +163,8 @@ public sealed class AutoLagrangePointsPlugin : MonoBehaviour
                 continue;
             }
 
-            double gm;
-            if (!bodyGravParameters.TryGetValue(parentName, out gm))
+            double parentGm;
+            if (!bodyGravParameters.TryGetValue(parentName, out parentGm))
             {
                 Debug.LogWarning("[AutoLagrangePoints] Skipping " + bodyName + ": no usable gravParameter found for parent " + parentName + ".");
                 continue;
@@ -183,10 +183,10 @@ public sealed class AutoLagrangePointsPlugin : MonoBehaviour
                 continue;
             }
 
-            // Hill-sphere series. If planetGm/(gm+planetGm) = 3e-6, then massRatio = 1e-6 and its
+            // Hill-sphere series. If planetGm/(parentGm+planetGm) = 3e-6, then massRatio = 1e-6 and its
             // cube root is 0.01, so hillRadius = 0.01·a. L1 sits hill·(1 − 0.00333 − 0.0000111)
             // inside the planet's orbit and L2 sits hill·(1 + 0.00333 − 0.0000111) outside it.
-            double massRatio = planetGm / (gm + planetGm) / 3.0;
+            double massRatio = planetGm / (parentGm + planetGm) / 3.0;
             double cubeRootMassRatio = Math.Pow(massRatio, 1.0 / 3.0);
             double squaredCubeRootMassRatio = cubeRootMassRatio * cubeRootMassRatio;
             double hillRadius = semiMajorAxis * cubeRootMassRatio;
@@ -206,7 +206,7 @@ public sealed class AutoLagrangePointsPlugin : MonoBehaviour
             {
                 // Kepler's third law uses only the parent's gravParameter. Both points reuse this
                 // period so they keep pace with the planet instead of orbiting at their own rate.
-                period = 2.0 * Math.PI * Math.Sqrt(semiMajorAxis * semiMajorAxis * semiMajorAxis / gm);
+                period = 2.0 * Math.PI * Math.Sqrt(semiMajorAxis * semiMajorAxis * semiMajorAxis / parentGm);
             }
 
             // Both points share a sphere of influence of 10% of the L1 distance.
@@ -216,8 +216,8 @@ public sealed class AutoLagrangePointsPlugin : MonoBehaviour
             double l1PointGm;
             double l2PointGm;
 
-            if (!TryCalculatePointGravParameter(gm, planetGm, semiMajorAxis - l1InwardSeries, l1InwardSeries, angularVelocitySquared, pointSphereOfInfluence, out l1PointGm) ||
-                !TryCalculatePointGravParameter(gm, planetGm, semiMajorAxis + l2OutwardSeries, l2OutwardSeries, angularVelocitySquared, pointSphereOfInfluence, out l2PointGm))
+            if (!TryCalculatePointGravParameter(parentGm, planetGm, semiMajorAxis - l1InwardSeries, l1InwardSeries, angularVelocitySquared, pointSphereOfInfluence, out l1PointGm) ||
+                !TryCalculatePointGravParameter(parentGm, planetGm, semiMajorAxis + l2OutwardSeries, l2OutwardSeries, angularVelocitySquared, pointSphereOfInfluence, out l2PointGm))
             {
                 Debug.LogWarning("[AutoLagrangePoints] Skipping " + bodyName + ": could not calculate finite L1/L2 gravitational parameters.");
                 continue;

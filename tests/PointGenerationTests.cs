@@ -3,7 +3,7 @@ using Xunit;
 
 public class PointGenerationTests : PluginHost
 {
-    // planetGm / (gm + planetGm) = 3e-6, as in the plugin's comment: massRatio 1e-6, its cube root
+    // planetGm / (parentGm + planetGm) = 3e-6, as in the plugin's comment: massRatio 1e-6, its cube root
     // 0.01, Hill radius 0.01 · 1e10 = 1e8 m.
     private static ConfigNode HillSystem(string planetGravParameter, string period)
     {
